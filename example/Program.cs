@@ -9,7 +9,7 @@ Host.LoadPlugins();
 Console.WriteLine("-- spawn");
 var zdo = new ZDO();
 var me = Host.Spawn(zdo);
-for (int i = 0; i < 3; i++) Host.Frame(me);
+for (int i = 0; i < 16; i++) Host.Frame(me);
 Console.WriteLine(Host.Wears(me));
 
 Console.WriteLine("-- death");
@@ -21,7 +21,7 @@ UnityEngine.Object.Destroy(me);
 Console.WriteLine("-- respawn");
 zdo = new ZDO();
 me = Host.Spawn(zdo);
-for (int i = 0; i < 3; i++) Host.Frame(me);
+for (int i = 0; i < 16; i++) Host.Frame(me);
 Console.WriteLine(Host.Wears(me));
 
 Console.WriteLine("-- another player, on the same ZDO as another client sees it");

@@ -89,6 +89,7 @@ namespace UnityEngine
             if (HasProperty(name)) _textures[name] = value;
         }
 
+        // Nothing here sets a tiling, so every slot keeps Unity's default.
         public Vector2 GetTextureScale(string name) => Vector2.one;
         public Vector2 GetTextureOffset(string name) => Vector2.zero;
     }
