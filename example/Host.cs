@@ -18,10 +18,10 @@ public static class Host
     public static readonly Texture2D Chest = Fill("StartingRagsChest_d", new Color32(110, 90, 70, 255));
     public static readonly Texture2D Loincloth = Fill("RagsLegs_d", new Color32(140, 120, 90, 255));
 
-    public static Texture2D Fill(string name, Color32 colour, int size = 64)
+    public static Texture2D Fill(string name, Color32 colour)
     {
-        var tex = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = name };
-        tex.SetPixels32(Enumerable.Repeat(colour, size * size).ToArray());
+        var tex = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = name };
+        tex.SetPixels32(Enumerable.Repeat(colour, 64 * 64).ToArray());
         tex.Apply();
         return tex;
     }

@@ -135,7 +135,7 @@ public class RuleTests
     [Fact]
     public void Tint_maths_on_known_pixels()
     {
-        var source = Host.Fill("StartingRagsLegs_d", new Color32(120, 100, 80, 255));
+        var source = Host.Legs;
         Color32 At(ShameRecord look) => World.Pixel(TextureTinter.GetTinted(source, false, look, false, true, new Vector4(1, 1, 0, 0)));
 
         // No style mask: the look's colour at full cloth, opaque; stripes start in the second colour.
@@ -151,7 +151,7 @@ public class RuleTests
     [Fact]
     public void Composites_are_cached_mapped_back_and_cleared_or_swept()
     {
-        var source = Host.Fill("StartingRagsLegs_d", new Color32(120, 100, 80, 255));
+        var source = Host.Legs;
         Texture2D Tint() => TextureTinter.GetTinted(source, false, Look(), false, true, new Vector4(1, 1, 0, 0));
 
         var first = Tint();

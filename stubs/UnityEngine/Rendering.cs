@@ -46,7 +46,7 @@ namespace UnityEngine
         private Vector3[] _vertices = new Vector3[0];
         private Vector3[] _normals = new Vector3[0];
 
-        public bool isReadable { get; set; } = true;
+        public bool isReadable => true;
         public Bounds bounds { get; private set; }
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
