@@ -179,11 +179,16 @@ namespace LoinclothOfShame
                                 if (current == null && _meshTex.TryGetValue(r, out var rec)) current = rec.orig;
                                 if (current == null) continue;
                                 var src = TextureTinter.SourceOf(current);
+                                // A leg item swapped out by an equipment change leaves dead renderers;
+                                // they are dropped with the material copy each was given.
+                                if (!_meshTex.ContainsKey(r))
+                                    foreach (var dead in new List<Renderer>(_meshTex.Keys))
+                                        if (dead == null) { Destroy(_meshTex[dead].mat); _meshTex.Remove(dead); }
                                 _meshTex[r] = (m, prop, src);
                                 // With no look, or when no whole-tinted texture comes back, the
                                 // recorded source texture is what gets shown.
                                 var want = (look != null ? TextureTinter.GetWholeTinted(src, look) : null) ?? src;
-                                if (current != want) m.SetTexture(prop, want);
+                                if (m.GetTexture(prop) != want) m.SetTexture(prop, want);
                             }
                         }
                     }

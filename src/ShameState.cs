@@ -48,8 +48,8 @@ namespace LoinclothOfShame
         }
 
         /// <summary>
-        /// Returns null for empty text or an unknown version. The style field is never read back,
-        /// so Style stays at the enum's default after loading.
+        /// Returns null for empty text or an unknown version. A record without the style field
+        /// keeps the enum's default style.
         /// </summary>
         public static ShameRecord Deserialize(string s)
         {
@@ -68,7 +68,10 @@ namespace LoinclothOfShame
                     // default.
                     if (int.TryParse(p[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out var pat) && LoinclothOfShamePlugin.IsClassic(pat))
                         r.Pattern = (ShamePattern)pat;
+                    if (p.Length >= 6 && int.TryParse(p[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out var style))
+                        r.Style = (UndieStyle)style;
                 }
+                else if (p[1] == "NAKED") r.HasColor = r.Naked = true;
                 // If parsing fails, TryParse leaves the count at 0.
                 int.TryParse(p[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out r.TotalDeaths);
                 return r;
@@ -83,6 +86,7 @@ namespace LoinclothOfShame
                     r.HasColor = true;
                     r.Color = looming;
                 }
+                else if (p[1] == "NAKED") r.HasColor = r.Naked = true;
                 int.TryParse(p[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out r.TotalDeaths);
                 return r;
             }

@@ -42,6 +42,9 @@ public class JobTests
         }
         finally { File.Delete(World.LegacyPath(id)); }
 
+        World.Spawn("v3|NAKED|-|0|4");
+        Assert.Equal("v3|NAKED|-|0|4", File.ReadAllText(World.SavePath(ShameState.CurrentProfileId)));
+
         var bare = World.Spawn();
         Host.Frame(bare);
         Assert.False(ShameState.Current.HasColor);

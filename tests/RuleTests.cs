@@ -18,22 +18,23 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData("v3|FF0000|00FF00|2|7|3", true, "00FF00", ShamePattern.Checkers, 7)]
+    [InlineData("v3|FF0000|00FF00|2|7|3", true, "00FF00", ShamePattern.Checkers, 7, UndieStyle.Bikini)]
     [InlineData("v3|-|-|0|3", false, "FFFFFF", ShamePattern.Solid, 3)]
-    [InlineData("v3|NAKED|-|0|4", false, "FFFFFF", ShamePattern.Solid, 4)]
+    [InlineData("v3|NAKED|-|0|4", true, "FFFFFF", ShamePattern.Solid, 4, UndieStyle.Classic, true)]
     [InlineData("v2|FF0000|x|5", true, "FFFFFF", ShamePattern.Solid, 5)]
     [InlineData("v3|FF0000|00FF00|6|1", true, "00FF00", ShamePattern.Solid, 1)]
     [InlineData("v3|FF0000|00FF00|1|lots", true, "00FF00", ShamePattern.Stripes, 0)]
-    public void Record_text_is_read_per_version(string text, bool hasColor, string second, ShamePattern pattern, int deaths)
+    public void Record_text_is_read_per_version(string text, bool hasColor, string second, ShamePattern pattern, int deaths,
+        UndieStyle style = UndieStyle.Classic, bool naked = false)
     {
         var r = ShameRecord.Deserialize(text);
         Assert.Equal(hasColor, r.HasColor);
-        if (hasColor) Assert.Equal("FF0000", ColorUtility.ToHtmlStringRGB(r.Color));
+        if (hasColor && !naked) Assert.Equal("FF0000", ColorUtility.ToHtmlStringRGB(r.Color));
         Assert.Equal(second, ColorUtility.ToHtmlStringRGB(r.Color2));
         Assert.Equal(pattern, r.Pattern);
         Assert.Equal(deaths, r.TotalDeaths);
-        Assert.Equal(UndieStyle.Classic, r.Style);
-        Assert.False(r.Naked);
+        Assert.Equal(style, r.Style);
+        Assert.Equal(naked, r.Naked);
     }
 
     [Fact]
