@@ -59,11 +59,11 @@ namespace LoinclothOfShame
 
             if (p[0] == "v3" && p.Length >= 5)
             {
-                if (p[1] != "NAKED" && p[1] != "-" && ColorUtility.TryParseHtmlString("#" + p[1], out var light))
+                if (p[1] != "NAKED" && p[1] != "-" && ColorUtility.TryParseHtmlString("#" + p[1], out var color))
                 {
                     r.HasColor = true;
-                    r.Color = light;
-                    if (ColorUtility.TryParseHtmlString("#" + p[2], out var dark)) r.Color2 = dark;
+                    r.Color = color;
+                    if (ColorUtility.TryParseHtmlString("#" + p[2], out var color2)) r.Color2 = color2;
                     // A pattern is only taken if IsClassic accepts it. Otherwise Pattern keeps its
                     // default.
                     if (int.TryParse(p[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out var pat) && LoinclothOfShamePlugin.IsClassic(pat))
@@ -81,10 +81,10 @@ namespace LoinclothOfShame
             if (p[0] == "v2" && p.Length >= 4)
             {
                 // v2 has no second colour or pattern, so those keep their defaults.
-                if (p[1] != "NAKED" && p[1] != "-" && ColorUtility.TryParseHtmlString("#" + p[1], out var looming))
+                if (p[1] != "NAKED" && p[1] != "-" && ColorUtility.TryParseHtmlString("#" + p[1], out var color))
                 {
                     r.HasColor = true;
-                    r.Color = looming;
+                    r.Color = color;
                 }
                 else if (p[1] == "NAKED") r.HasColor = r.Naked = true;
                 int.TryParse(p[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out r.TotalDeaths);
