@@ -420,17 +420,17 @@ namespace LoinclothOfShame
             int id = source.GetInstanceID();
             // The null test uses Unity's overloaded equality, so a cached copy that has been
             // destroyed is rebuilt instead of returned.
-            if (_readable.TryGetValue(id, out var rt) && rt != null) return rt;
+            if (_readable.TryGetValue(id, out var readable) && readable != null) return readable;
 
             // Upscale by a whole factor until the shorter side reaches MinOutputSize.
             int factor = Mathf.Max(1, Mathf.CeilToInt(MinOutputSize / (float)Mathf.Max(1, Mathf.Min(source.width, source.height))));
 
             // A 512x256 source gets factor ceil(1024 / 256) = 4 and becomes 2048x1024; a
             // 2048-square source keeps factor 1, so nothing is ever downscaled.
-            rt = MakeReadable(source, source.width * factor, source.height * factor);
-            rt.name = source.name + "_readable";
-            _readable[id] = rt;
-            return rt;
+            readable = MakeReadable(source, source.width * factor, source.height * factor);
+            readable.name = source.name + "_readable";
+            _readable[id] = readable;
+            return readable;
         }
 
         private static string LookKey(ShameRecord look, bool female)
@@ -692,11 +692,11 @@ namespace LoinclothOfShame
             _islandH = h;
 
             // The third pattern colour is a yellow accent, or white where the base is itself yellowish.
-            var baseA = look.Color;
-            var basePat = look.Color2;
+            var primary = look.Color;
+            var secondary = look.Color2;
             // Bright yellow bases, with red and green over 0.8 and blue under 0.5, get a white
             // accent; every other base gets gold (1, 0.85, 0.2).
-            var patCol = baseA.r > 0.8f && baseA.g > 0.8f && baseA.b < 0.5f
+            var accent = primary.r > 0.8f && primary.g > 0.8f && primary.b < 0.5f
                 ? Color.white
                 : new Color(1.0f, 0.85f, 0.2f);
 
@@ -723,7 +723,7 @@ namespace LoinclothOfShame
                 float f = (floor + detail * Mathf.Min(1f, lum * invRef)) * bright;
 
                 // Hue and pattern from the look, shading from the mask.
-                var pat = PatternColor(look.Pattern, i % w, i / w, cell, baseA, basePat, patCol);
+                var pat = PatternColor(look.Pattern, i % w, i / w, cell, primary, secondary, accent);
                 // Hard sharpens the source's own soft alpha edges, and the result is blended in by
                 // coverage like the colour.
                 float hardA = Hard(px[i].a / 255f) * 255f;
@@ -771,7 +771,7 @@ namespace LoinclothOfShame
                         // is shaded as a fixed 0.85 of full cloth.
                         float attireFrac = lum > Threshold ? Mathf.Min(1f, lum * invRef) : 0.85f;
                         float fa = (floor + detail * attireFrac) * bright;
-                        Color attireCol = PatternColor(look.Pattern, i % w, i / w, cell, baseA, basePat, patCol);
+                        Color attireCol = PatternColor(look.Pattern, i % w, i / w, cell, primary, secondary, accent);
                         byte pr = (byte)(Mathf.Clamp01(attireCol.r * fa) * 255);
                         byte pg = (byte)(Mathf.Clamp01(attireCol.g * fa) * 255);
                         byte pb = (byte)(Mathf.Clamp01(attireCol.b * fa) * 255);
@@ -817,7 +817,7 @@ namespace LoinclothOfShame
             var dst = new Color32[px.Length];
 
             // The source's own brightness, histogrammed over its visible pixels.
-            var bright = new int[256];
+            var hist = new int[256];
             int fg = 0;
             var lum = new byte[px.Length];
             for (int i = 0; i < px.Length; i++)
@@ -826,7 +826,7 @@ namespace LoinclothOfShame
                 lum[i] = (byte)l;
                 // Visibility here is alpha above 20, since no mask is involved; invisible texels
                 // still get a brightness but do not vote on the reference.
-                if (px[i].a > 20) { bright[l]++; fg++; }
+                if (px[i].a > 20) { hist[l]++; fg++; }
             }
 
             // 85th percentile of foreground brightness: what full cloth reads as, as in the
@@ -835,7 +835,7 @@ namespace LoinclothOfShame
             int seen = 0, reference = 255;
             for (int l = 0; l < 256; l++)
             {
-                seen += bright[l];
+                seen += hist[l];
                 // The floor of 8 keeps the divisor positive; a texture with no visible pixels
                 // stops at bin 0 and uses 8.
                 if (seen >= want) { reference = Mathf.Max(l, 8); break; }
@@ -844,15 +844,15 @@ namespace LoinclothOfShame
             // Same readings the underwear layer takes.
             float detail = Mathf.Clamp01((LoinclothOfShamePlugin.ClothDetail?.Value ?? 25) / 100f);
             float floor  = 1f - detail;
-            float bright1 = Mathf.Clamp01((LoinclothOfShamePlugin.Brightness?.Value ?? 80) / 100f);
+            float bright = Mathf.Clamp01((LoinclothOfShamePlugin.Brightness?.Value ?? 80) / 100f);
             int size = LoinclothOfShamePlugin.PatternSize?.Value ?? 5;
             float cell = (float)w / (72 - size * 6);
             _islandDist = null;
 
             // Same slot colours as the underwear composite.
-            var baseA = look.Color;
-            var basePat = look.Color2;
-            var patCol = baseA.r > 0.8f && baseA.g > 0.8f && baseA.b < 0.5f
+            var primary = look.Color;
+            var secondary = look.Color2;
+            var accent = primary.r > 0.8f && primary.g > 0.8f && primary.b < 0.5f
                 ? Color.white
                 : new Color(1.0f, 0.85f, 0.2f);
 
@@ -860,8 +860,8 @@ namespace LoinclothOfShame
             {
                 // Dividing by the reference saturates the top 15% of visible texels at full shade;
                 // 16 with reference 64 gives 0.25.
-                float f = (floor + detail * Mathf.Min(1f, (float)lum[i] / reference)) * bright1;
-                var pat = PatternColor(look.Pattern, i % w, i / w, cell, baseA, basePat, patCol);
+                float f = (floor + detail * Mathf.Min(1f, (float)lum[i] / reference)) * bright;
+                var pat = PatternColor(look.Pattern, i % w, i / w, cell, primary, secondary, accent);
 
                 // Alpha is the source's, unchanged.
                 dst[i] = new Color32(
