@@ -295,7 +295,7 @@ namespace LoinclothOfShame
                 seen += hist[lum];
                 // The floor of 14 sits one above Threshold and keeps 1 / Reference finite; an
                 // all-background mask has want 0 and stops at bin 0, giving 14.
-                if (seen >= want) { reference = Mathf.Max(lum, 14); break; }
+                if (seen >= want) { reference = Mathf.Max(lum, Threshold + 1); break; }
             }
 
             var mask = new Mask { Brightness = brightness, Coverage = coverage, Reference = reference };
