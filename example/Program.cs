@@ -1,5 +1,4 @@
 using System;
-using UnityEngine;
 
 // The start: the host loads the plugin as BepInEx would (settings from BepInEx/config/<GUID>.cfg
 // under the working folder), then plays the game's part around one character.

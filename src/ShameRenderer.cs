@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
@@ -126,8 +125,8 @@ namespace LoinclothOfShame
 
         private void UpdateLegMeshes(ShameRecord look)
         {
-            System.Collections.IList list = null;
-            try { list = _legInstancesField?.GetValue(_vis) as System.Collections.IList; } catch { }
+            IList list = null;
+            try { list = _legInstancesField?.GetValue(_vis) as IList; } catch { }
 
             // A naked look or any non-classic style hides the leg item. Only the classic look
             // keeps it and tints it.
