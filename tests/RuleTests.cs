@@ -3,7 +3,7 @@ using LoinclothOfShame;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The rules the jobs rest on.</summary>
+/// <summary>The rules the plugin's behaviour rests on.</summary>
 public class RuleTests
 {
     private static ShameRecord Look(UndieStyle style = UndieStyle.Classic, ShamePattern pattern = ShamePattern.Solid, bool naked = false) =>

@@ -3,8 +3,8 @@ using LoinclothOfShame;
 using UnityEngine;
 using Xunit;
 
-/// <summary>One test a job, through the plugin as the example loads and drives it.</summary>
-public class JobTests
+/// <summary>One test for each thing the plugin does, through the plugin as the example loads and drives it.</summary>
+public class PluginTests
 {
     private const string Red = "v3|FF0000|0000FF|0|3";
 
